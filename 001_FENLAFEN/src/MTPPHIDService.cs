@@ -12,7 +12,7 @@ namespace FENLAFEN
     /// <summary>
     /// USB HID transport. Feature and input reports both go to the command handler as copies.
     /// </summary>
-    public class MTPPHIDService : MTBaseService
+    public class MTPPHIDService : MTPPBaseService
     {
         private static List<MTDeviceInformation> MTDeviceList;
         private MTPPHIDDevice m_hidDevice;

@@ -9,7 +9,7 @@ namespace FENLAFEN
     /// Network placeholder with no transport: connect and disconnect do nothing, and sending always
     /// fails.
     /// </summary>
-    public class MTPPNETService : MTBaseService
+    public class MTPPNETService : MTPPBaseService
     {
         #region ServiceDelegate Methods
         public MTPPNETService()

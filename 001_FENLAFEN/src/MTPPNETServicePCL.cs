@@ -88,8 +88,11 @@ namespace FENLAFEN
 
 			m_state = MTServiceState.SERVICE_DISCONNECTED;
 			setState(MTServiceState.SERVICE_CONNECTING);
-			// Port 26 is always used here; the port parsed in setAddress is not applied.
-			tcpDevice.Open(ip_address, 26).ContinueWith((t) =>
+			// The port parsed in setAddress, or 26 when the address gives none.
+			int port;
+			if (!int.TryParse(port_number, out port))
+				port = 26;
+			tcpDevice.Open(ip_address, port).ContinueWith((t) =>
 			{
 				if ((t.IsCompleted) && (t.Result))
 				{
