@@ -28,7 +28,8 @@ namespace FENLAFEN
 				await socket.ConnectAsync(address, port);
 				ns = socket.GetStream();
 
-				readingTask = Task.Run(() =>
+				// A thread of its own, so that callers blocked on the pool never hold up replies.
+				readingTask = Task.Factory.StartNew(() =>
 				{
 					while (true)
 					{
@@ -53,7 +54,7 @@ namespace FENLAFEN
 
 					if (OnError != null)
 						OnError(this, null);
-				});
+				}, TaskCreationOptions.LongRunning);
 
 				return true;
 			}
@@ -93,21 +94,24 @@ namespace FENLAFEN
 			}
 		}
 
-		public async Task<bool> Send(byte[] data)
+		/// <summary>
+		/// Writes at once on the caller's thread, so a send never waits for a pool thread.
+		/// </summary>
+		public Task<bool> Send(byte[] data)
 		{
 			NetworkStream stream = ns;
 			if (stream != null)
 			{
 				try
 				{
-					await stream.WriteAsync(data, 0, data.Length);
-					return true;
+					stream.Write(data, 0, data.Length);
+					return Task.FromResult(true);
 				}
 				catch
 				{ }   // the peer may already be gone
 			}
 
-			return false;
+			return Task.FromResult(false);
 		}
 	}
 }

@@ -355,13 +355,14 @@ namespace SOLRILIO.WEBAPI
                         m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:RequestSmartCardEx:+ requestSmartCard");
                         m_SOLRILIO.requestSmartCard(lpRequest.CardType, lpRequest.ConfirmationWaitTime, lpRequest.PINEntryWaitTime, lpRequest.Tones, lpRequest.Options, lpAmount, lpRequest.TransactionType, lpCashBack, lpReservedData);
                         // A nonzero status means the device rejected the request. The status is
-                        // returned in slot 0 without waiting, and m_OperationStatus is left as
-                        // set.
+                        // returned in slot 0 without waiting, and m_OperationStatus goes back to
+                        // IDLE.
                         int lpResult = m_SOLRILIO.getStatusCode();
                         if (lpResult != 0)
                         {
                             _Response.TransactionOutput = new SmartCardTransactionExOutput[1];
                             _Response.TransactionOutput[0] = new SmartCardTransactionExOutput(){OperationStatus = lpResult};
+                            m_OperationStatus = OperationStatus.IDLE;
                             return _Response;
                         }
                         m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:RequestSmartCardEx:- requestSmartCard");
@@ -862,12 +863,13 @@ namespace SOLRILIO.WEBAPI
                             _Response.DeviceState = DeviceState.nDeviceState.ToString("X2");
                         }
                         // A seated card with any device state other than "00" blocks the command.
-                        // The method returns before the final reset, so m_OperationStatus stays
-                        // BUSY after this return.
+                        // The method returns before the final reset, so it resets
+                        // m_OperationStatus itself.
                         if (_Response.CardPresent && _Response.DeviceState != "00")
                         {
                             _Response.ResultMessage = "EMV Session active with ICC Card seated.";
                             _Response.ResultStatus = false;
+                            m_OperationStatus = OperationStatus.IDLE;
                             return _Response;
                         }
                         else
@@ -1149,8 +1151,8 @@ namespace SOLRILIO.WEBAPI
         }
 
         /// <summary>
-        /// Signature capture. On success this method returns without setting m_OperationStatus back
-        /// to IDLE. Only its fault paths reset it.
+        /// Signature capture. Like the other requests, it sets m_OperationStatus back to IDLE on
+        /// success as well as on its fault paths.
         /// </summary>
         public RequestSignatureResponse RequestSignature(RequestSignatureRequest lpRequest)
         {
@@ -1218,7 +1220,7 @@ namespace SOLRILIO.WEBAPI
                                                             Exception.Message, null);
             }
             m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSignature");
-            
+            m_OperationStatus = OperationStatus.IDLE;
             return _Response;
         }
 
@@ -1707,18 +1709,16 @@ namespace SOLRILIO.WEBAPI
             byte[] lpAcquirerResponseData;
             RequestSendAcquirerResponseResponse _Response = new RequestSendAcquirerResponseResponse();
             _Response.TransactionOutput = new SendAcquirerResponseTransactionOutput();
+            // This busy check runs before the try block, so a collision leaves the running
+            // operation's state untouched.
+            if (m_OperationStatus == OperationStatus.BUSY)
+            {
+                m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSendAcquirerResponse");
+                throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.OPERATION_COLLISION),
+                                                             "Busy With Device[" + getDeviceID() + "]", null);
+            }
             try
             {
-                // This busy check is inside the try block. A collision therefore passes through
-                // the fault handler below, which sets m_OperationStatus to IDLE even though
-                // another operation is still running.
-                if (m_OperationStatus == OperationStatus.BUSY)
-                {
-                    m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSendAcquirerResponse");
-                    throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.OPERATION_COLLISION),
-                                                                 "Busy With Device[" + getDeviceID() + "]", null);
-                }
-
                 m_OperationStatus = OperationStatus.BUSY;
                 if (!m_SOLRILIO.isDeviceOpened())
                 {
