@@ -11,7 +11,7 @@ namespace Tests
         [Fact]
         public void SwipeReturnsTracksOfTheCard()
         {
-            var device = new SOLRILIO();
+            var device = new SOLRILIONET.SOLRILIO();
             Assert.Equal(0, device.openDevice(PinPadRunner.Start()));
             string cardData = null;
             var done = new ManualResetEvent(false);
@@ -33,7 +33,7 @@ namespace Tests
         [Fact]
         public void ChipTransactionCarriesAmountAndFollowsDecline()
         {
-            var device = new SOLRILIO();
+            var device = new SOLRILIONET.SOLRILIO();
             Assert.Equal(0, device.openDevice(PinPadRunner.Start()));
             byte[] arqc = null, batch = null;
             var arqcDone = new ManualResetEvent(false);
@@ -67,14 +67,14 @@ namespace Tests
         [Fact]
         public void OpenWhereNothingListensFails()
         {
-            Assert.NotEqual(0, new SOLRILIO().openDevice("IP://127.0.0.1:" + PinPadRunner.FreePort()));
+            Assert.NotEqual(0, new SOLRILIONET.SOLRILIO().openDevice("IP://127.0.0.1:" + PinPadRunner.FreePort()));
         }
 
         [Fact]
         public void DeviceListIsEmptyWithoutWindowsDeviceApi()
         {
-            Assert.Equal("", new SOLRILIO().getDeviceList());
-            Assert.NotEqual(0, new SOLRILIO().openDevice("TelsaLio HID PCI PED 1"));
+            Assert.Equal("", new SOLRILIONET.SOLRILIO().getDeviceList());
+            Assert.NotEqual(0, new SOLRILIONET.SOLRILIO().openDevice("TelsaLio HID PCI PED 1"));
         }
     }
 }

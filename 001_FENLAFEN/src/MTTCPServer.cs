@@ -36,6 +36,8 @@ namespace FENLAFEN
 			{
 				client = server.EndAcceptTcpClient(result);
 				server.Stop();
+				// The stream is ready before OnConnected, so a send right after it goes out.
+				ns = client.GetStream();
 
 				if (OnConnected != null)
 					OnConnected(this, null);
@@ -43,7 +45,6 @@ namespace FENLAFEN
 				readingTask = Task.Run(() =>
 					{
 
-						ns = client.GetStream();
 						while (true)
 						{
 							try
