@@ -196,6 +196,7 @@ namespace Tests
 
             Assert.Equal("104", FaultCode(() => Api().RequestPIN(new RequestPINRequest { DeviceID = Device, WaitTime = 5 })));
             Assert.Equal("104", FaultCode(() => Api().RequestSendAcquirerResponse(new RequestSendAcquirerResponseRequest { DeviceID = Device, IssuerAuthenticationData = "" })));
+            Assert.Equal("104", FaultCode(() => Api().RequestEMVTags(new RequestEMVTagsRequest { DeviceID = Device, Data = "" })));
             Assert.Equal(OperationStatus.BUSY, Api().RequestOperationStatus().OperationStatus);
 
             waiting.Join();

@@ -1965,17 +1965,16 @@ namespace SOLRILIO.WEBAPI
             m_SOLRILIOCommon.debugMessage("+ SOLRILIOHelper:RequestEMVTags");
             RequestEMVTagsResponse _Response = new RequestEMVTagsResponse();
             _Response.EMVTagOutput = new SOLRILIOCommon.SOLRILIOEMVTagInfo();
+            // This busy check runs before the try block, so a collision leaves the running
+            // operation's state and data untouched.
+            if (m_OperationStatus == OperationStatus.BUSY)
+            {
+                m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestEMVTags");
+                throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.OPERATION_COLLISION),
+                                                             "Busy With Device[" + getDeviceID() + "]", null);
+            }
             try
             {
-
-
-                if (m_OperationStatus == OperationStatus.BUSY)
-                {
-                    m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestEMVTags");
-                    throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.OPERATION_COLLISION),
-                                                                 "Busy With Device[" + getDeviceID() + "]", null);
-                }
-
                 m_OperationStatus = OperationStatus.BUSY;
                 if (m_SOLRILIO.isDeviceOpened())
                 {
