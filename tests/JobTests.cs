@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using CreditCardValidator;
@@ -227,27 +228,14 @@ namespace Tests
             byte[] longValue = new byte[200];
             longValue[199] = 0x7A;
             byte[] inner = new byte[] { 0x9F, 0x02, 0x06, 0, 0, 0, 0, 0x12, 0x50, 0xDF, 0xDF, 0x46, 0x81, 0xC8 };
-            byte[] content = new byte[inner.Length + longValue.Length];
-            inner.CopyTo(content, 0);
-            longValue.CopyTo(content, inner.Length);
-            byte[] data = new byte[] { 0xF9, 0x81, (byte)(content.Length + 3), 0xFA, 0x81, (byte)content.Length }.Concat(content);
+            byte[] content = inner.Concat(longValue).ToArray();
+            byte[] data = new byte[] { 0xF9, 0x81, (byte)(content.Length + 3), 0xFA, 0x81, (byte)content.Length }.Concat(content).ToArray();
 
             var parser = new MTEMVTLVParser(data, true);
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0x12, 0x50 }, parser.getValueForTag("9f02"));
             Assert.Equal(200, parser.getEMVSREDBytes().Length);
             Assert.Equal(0x7A, parser.getEMVSREDBytes()[199]);
             Assert.Null(new MTEMVTLVParser(data, false).getValueForTag("9F02"));
-        }
-    }
-
-    static class ByteArrayExtensions
-    {
-        public static byte[] Concat(this byte[] a, byte[] b)
-        {
-            byte[] result = new byte[a.Length + b.Length];
-            a.CopyTo(result, 0);
-            b.CopyTo(result, a.Length);
-            return result;
         }
     }
 }

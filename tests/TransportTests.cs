@@ -28,15 +28,6 @@ namespace Tests
             Assert.Equal(payload, frames.Single());
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         // Sends a command through the service, checks the peer reads it framed, then answers
         // with a framed report whose frame type byte the service must drop.
         static void Exchange(IMTService service, BlockingCollection<byte[]> commands, NetworkStream peer)
@@ -70,7 +61,7 @@ namespace Tests
         [Fact]
         public void TcpClientServiceReachesPeerOnParsedPort()
         {
-            int port = FreePort();
+            int port = PinPadRunner.FreePort();
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             var connected = new ManualResetEventSlim();
@@ -90,7 +81,7 @@ namespace Tests
         [Fact]
         public void TcpServerServiceAcceptsPeer()
         {
-            int port = FreePort();
+            int port = PinPadRunner.FreePort();
             var connected = new ManualResetEventSlim();
             var commands = new BlockingCollection<byte[]>();
             var service = Init(new MTPPTCPServerServicePCL(), connected, commands);

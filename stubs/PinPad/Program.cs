@@ -321,15 +321,9 @@ namespace PinPad
             int i = 0;
             while (i < data.Length)
             {
-                int start = i;
                 bool constructed = (data[i] & 0x20) != 0;
-                if ((data[i++] & 0x1F) == 0x1F)
-                {
-                    while (i < data.Length && (data[i] & 0x80) != 0) i++;
-                    i++;
-                }
+                string tag = ReadTag(data, ref i);
                 if (i >= data.Length) yield break;
-                string tag = TelsaLio.utils.ByteArrayToHexString(data.Skip(start).Take(i - start).ToArray());
                 int length = data[i++];
                 if (length > 0x80)
                 {
@@ -448,19 +442,25 @@ namespace PinPad
             return tags.Where(t => m_tags.ContainsKey(t)).SelectMany(t => Tlv(t, m_tags[t])).ToArray();
         }
 
+        /// <summary>The tag at i in hex; i moves past it (one byte, or more where the low five bits are all set).</summary>
+        static string ReadTag(byte[] data, ref int i)
+        {
+            int start = i;
+            if ((data[i++] & 0x1F) == 0x1F)
+            {
+                while (i < data.Length && (data[i] & 0x80) != 0) i++;
+                i++;
+            }
+            return TelsaLio.utils.ByteArrayToHexString(data.Skip(start).Take(Math.Min(i, data.Length) - start).ToArray());
+        }
+
         static List<string> TagList(byte[] data)
         {
             var tags = new List<string>();
             int i = 0;
             while (i < data.Length)
             {
-                int start = i;
-                if ((data[i++] & 0x1F) == 0x1F)
-                {
-                    while (i < data.Length && (data[i] & 0x80) != 0) i++;
-                    i++;
-                }
-                tags.Add(TelsaLio.utils.ByteArrayToHexString(data.Skip(start).Take(Math.Min(i, data.Length) - start).ToArray()));
+                tags.Add(ReadTag(data, ref i));
             }
             return tags;
         }
