@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using FENLAFEN;
 using Xunit;
@@ -98,6 +100,45 @@ namespace Tests
                 Exchange(service, commands, peer.GetStream());
             }
             service.disconnect();
+        }
+
+        [Fact]
+        public void Tls12ServerServiceAcceptsTrustAllClient()
+        {
+            var cert = new X509Certificate2(File.ReadAllBytes("tls.pfx"), "", X509KeyStorageFlags.Exportable);
+            // The client takes its certificate from the user's store. Under Mono a copy left there
+            // by an earlier run comes back without its key, so the caller installs it afresh.
+            using (var store = new X509Store(StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+            }
+            MTTLS12Server.ServerCert = cert;
+            MTTLS12TrustAll.ClientCert = cert;
+
+            int port = PinPadRunner.FreePort();
+            var serverUp = new ManualResetEventSlim();
+            var serverCommands = new BlockingCollection<byte[]>();
+            var server = Init(new MTPPTLS12ServerServicePCL(), serverUp, serverCommands);
+            server.setAddress("TLS12SERVER://127.0.0.1:" + port);
+            server.connect();
+            var clientUp = new ManualResetEventSlim();
+            var clientCommands = new BlockingCollection<byte[]>();
+            var client = Init(new MTPPTLS12TrustAllServicePCL(), clientUp, clientCommands);
+            client.setAddress("TLS12Trust://127.0.0.1:" + port);
+            client.connect();
+            Assert.True(serverUp.Wait(10000));
+            Assert.True(clientUp.Wait(10000));
+
+            byte[] handled;
+            Assert.True(server.sendData(new byte[] { 2, 0x20, 0xC0, 0xDB }));
+            Assert.True(clientCommands.TryTake(out handled, 5000));
+            Assert.Equal(new byte[] { 0x20, 0xC0, 0xDB }, handled);
+            Assert.True(client.sendData(new byte[] { SOLRILIOConstants.OPERATION_SET, 0x10, 0xDB, 0xC0 }));
+            Assert.True(serverCommands.TryTake(out handled, 5000));
+            Assert.Equal(new byte[] { 0x10, 0xDB, 0xC0 }, handled);
+            client.disconnect();
+            server.disconnect();
         }
     }
 }

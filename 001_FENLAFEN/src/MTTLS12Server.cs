@@ -34,7 +34,7 @@ namespace FENLAFEN
                 client = server.EndAcceptTcpClient(result);
                 server.Stop();
                 OnConnecting?.Invoke(this, null);
-                ssl = new SslStream(client.GetStream());
+                ssl = new SslStream(client.GetStream(), false, ValidateServerCertificate);
                 ssl.AuthenticateAsServer(ServerCert, true, SslProtocols.Tls12, false);
                 if (OnConnected != null)
                 {
