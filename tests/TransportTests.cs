@@ -105,7 +105,7 @@ namespace Tests
         [Fact]
         public void Tls12ServerServiceAcceptsTrustAllClient()
         {
-            var cert = new X509Certificate2(File.ReadAllBytes("tls.pfx"), "", X509KeyStorageFlags.Exportable);
+            var cert = new X509Certificate2(File.ReadAllBytes("tls.pfx"), "");
             // The client takes its certificate from the user's store. Under Mono a copy left there
             // by an earlier run comes back without its key, so the caller installs it afresh.
             using (var store = new X509Store(StoreLocation.CurrentUser))
