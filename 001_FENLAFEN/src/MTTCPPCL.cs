@@ -25,7 +25,9 @@ namespace FENLAFEN
 
 			try
 			{
-				await socket.ConnectAsync(address, port);
+				// Connects on a thread of its own too: under the Mono self-host each pool hop of
+				// ConnectAsync waits behind the host's receive loops.
+				await Task.Factory.StartNew(() => socket.Connect(address, port), TaskCreationOptions.LongRunning);
 				ns = socket.GetStream();
 
 				// A thread of its own, so that callers blocked on the pool never hold up replies.
