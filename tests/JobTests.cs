@@ -113,6 +113,12 @@ namespace Tests
             Assert.NotNull(output.RawBatchData);
             Assert.Equal(SOLRILIOCommon.PPSCRAEMVTransactionStatus.ACCEPT, output.TransactionStatus);
             EndSession();
+
+            // Quick chip asked for through byte 15 of the reserved block alone.
+            var request = Chip(4.00m);
+            request.Reserved = new string('0', 30) + "01" + new string('0', 54);
+            Assert.NotNull(Api().RequestSmartCard(request).TransactionOutput.RawBatchData);
+            EndSession();
         }
 
         [Fact]

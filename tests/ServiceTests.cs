@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
@@ -74,6 +76,23 @@ namespace Tests
             }
             finally
             {
+                Call(service, "OnStop");
+            }
+        }
+
+        [Fact]
+        public void ServiceFailsToStartWhenItsAddressIsTaken()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, 19077);
+            taken.Start();
+            var service = new SOLRILIOWEBAPIHostService();
+            try
+            {
+                Assert.Throws<TargetInvocationException>(() => Call(service, "OnStart", new object[] { new string[0] }));
+            }
+            finally
+            {
+                taken.Stop();
                 Call(service, "OnStop");
             }
         }

@@ -87,7 +87,7 @@ namespace Tests
             var connected = new ManualResetEventSlim();
             var commands = new BlockingCollection<byte[]>();
             var service = Init(new MTPPTCPServerServicePCL(), connected, commands);
-            service.setAddress("IPSERVER://127.0.0.1:" + port);
+            service.setAddress("IPSERVER://127.0.0.1:" + port + "/pinpad");
             service.connect();
             using (var peer = new TcpClient())
             {
@@ -120,12 +120,12 @@ namespace Tests
             var serverUp = new ManualResetEventSlim();
             var serverCommands = new BlockingCollection<byte[]>();
             var server = Init(new MTPPTLS12ServerServicePCL(), serverUp, serverCommands);
-            server.setAddress("TLS12SERVER://127.0.0.1:" + port);
+            server.setAddress("TLS12SERVER://127.0.0.1:" + port + "/pinpad");
             server.connect();
             var clientUp = new ManualResetEventSlim();
             var clientCommands = new BlockingCollection<byte[]>();
             var client = Init(new MTPPTLS12TrustAllServicePCL(), clientUp, clientCommands);
-            client.setAddress("TLS12Trust://127.0.0.1:" + port);
+            client.setAddress("TLS12Trust://127.0.0.1:" + port + "/pinpad.local");
             client.connect();
             Assert.True(serverUp.Wait(10000));
             Assert.True(clientUp.Wait(10000));
@@ -139,6 +139,22 @@ namespace Tests
             Assert.Equal(new byte[] { 0x10, 0xDB, 0xC0 }, handled);
             client.disconnect();
             server.disconnect();
+        }
+
+        [Fact]
+        public void Tls12ClientDialsIpGivenBeforeDottedServerName()
+        {
+            MTTLS12.ClientCert = new X509Certificate2(File.ReadAllBytes("tls.pfx"), "");
+            int port = PinPadRunner.FreePort();
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            var client = Init(new MTPPTLS12ServicePCL(), new ManualResetEventSlim(), new BlockingCollection<byte[]>());
+            client.setAddress("TLS12://127.0.0.1:" + port + "/pinpad.local");
+            client.connect();
+            var peer = listener.AcceptTcpClientAsync();
+            Assert.True(peer.Wait(5000));
+            peer.Result.Close();
+            listener.Stop();
         }
     }
 }

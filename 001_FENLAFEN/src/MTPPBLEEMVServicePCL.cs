@@ -127,11 +127,12 @@ namespace FENLAFEN
 
 
         /// <summary>
-        /// Each connect creates a new device object. CONNECTED or DISCONNECTED then follows through
-        /// OnStateChanged.
+        /// Each connect closes the earlier device object and creates a new one. CONNECTED or
+        /// DISCONNECTED then follows through OnStateChanged.
         /// </summary>
         public override void connect()
         {
+            disconnect();
             m_bleDevice = new MTPPBLEDevice();
             if (m_bleDevice != null)
             {
@@ -158,8 +159,8 @@ namespace FENLAFEN
                 return false;
             }
 
-            // This needs a prior connect, because m_bleDevice is only created there.
-            return m_bleDevice.WriteData(data);
+            // m_bleDevice is only created by connect, so before it the send fails.
+            return m_bleDevice != null && m_bleDevice.WriteData(data);
         }
         #endregion
     }

@@ -157,6 +157,8 @@ namespace FENLAFEN
                     m_address = devices[0].DevicePath;
                 }
             }
+            // An earlier device is closed first, with its state changes reported.
+            disconnect();
             // Writing the field directly skips the handler, so the following CONNECTING is always
             // reported as a change.
             m_state = MTServiceState.SERVICE_DISCONNECTED;

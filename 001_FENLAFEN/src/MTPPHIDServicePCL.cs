@@ -153,6 +153,8 @@ namespace FENLAFEN
                     m_address = devices[0].DevicePath;
                 }
             }
+            // An earlier device is closed first, with its state changes reported.
+            disconnect();
             m_state = MTServiceState.SERVICE_DISCONNECTED;
             try
             {

@@ -59,16 +59,9 @@ namespace FENLAFEN
 
 
 
-		/// <summary>
-		/// This calls the handler directly and does not update m_state, so getState can still
-		/// report an earlier state.
-		/// </summary>
 		void tcpDevice_OnError(object sender, EventArgs e)
 		{
-			if (m_serviceStateHandler != null)
-			{
-				m_serviceStateHandler(MTServiceState.SERVICE_DISCONNECTED);
-			}
+			setState(MTServiceState.SERVICE_DISCONNECTED);
 		}
 
 		void tcpDevice_OnDataReceived(object sender, byte[] e)

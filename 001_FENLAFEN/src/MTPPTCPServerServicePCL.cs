@@ -152,7 +152,7 @@ namespace FENLAFEN
                 var portStart = name.IndexOf(':');
                 if (portStart >= 0)
                 {
-                    port_number = (uint.Parse(name.Substring(portStart + 1))).ToString();
+                    port_number = (uint.Parse(name.Substring(portStart + 1).Split('/', '\\')[0])).ToString();
                     name = name.Substring(0, portStart);
                 }
                 var pathStart = name.IndexOfAny(new char[] { '/', '\\' });

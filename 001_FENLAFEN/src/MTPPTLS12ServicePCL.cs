@@ -124,7 +124,7 @@ namespace FENLAFEN
 
 		public override void setAddress(string address)
 		{
-			Regex reIp = new Regex(@"^TLS12://(?<ip>\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(:(?<port>\d+))?/?(?<name>[\w\s_]+)?$", RegexOptions.IgnoreCase);
+			Regex reIp = new Regex(@"^TLS12://(?<ip>\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(:(?<port>\d+))?/?(?<name>[\w\.\s_]+)?$", RegexOptions.IgnoreCase);
 			Regex reHn = new Regex(@"^TLS12://(?<name>[\w\.\s_]+)(:(?<port>\d+))?/?$", RegexOptions.IgnoreCase);
 
 			port_number = "";

@@ -125,14 +125,22 @@ namespace FENLAFEN
 
 		public override void setAddress(string address)
 		{
-			Regex reIp = new Regex(@"^TLS12Trust://(?<ip>\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(:(?<port>\d+))?/?(?<name>[\w\s_]+)?$", RegexOptions.IgnoreCase);
+			Regex reIp = new Regex(@"^TLS12Trust://(?<ip>\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(:(?<port>\d+))?/?(?<name>[\w\.\s_]+)?$", RegexOptions.IgnoreCase);
 			Regex reHn = new Regex(@"^TLS12Trust://(?<name>[\w\.\s_]+)(:(?<port>\d+))?/?$", RegexOptions.IgnoreCase);
 
 			port_number = "";
 			ip_address = "";
 			tlsName = "";
 
-			if (reHn.IsMatch(address))
+			if (reIp.IsMatch(address))
+			{
+				Match m = reIp.Match(address);
+
+				port_number = m.Groups["port"].ToString();
+				ip_address = m.Groups["ip"].ToString();
+				tlsName = m.Groups["name"].ToString();
+			}
+			else if (reHn.IsMatch(address))
 			{
 				Match m = reHn.Match(address);
 

@@ -31,12 +31,12 @@ namespace FENLAFEN
 
 		public async Task<bool> Open(string address, int port = 26)
 		{
-			socket = new TcpClient();
-
 			if (MTTLS12.ClientCert == null)
 			{
 				return false;
 			}
+
+			socket = new TcpClient();
 
 			string servername = TLS12ServerName;
 
@@ -142,6 +142,8 @@ namespace FENLAFEN
 			}
 			catch (Exception e)
 			{
+				socket.Close();
+				socket = null;
 			}
 
 			return false;

@@ -81,7 +81,7 @@ namespace FENLAFEN
             }
             catch(Exception e)
             {
-                System.Diagnostics.Debug.WriteLine("IncomingSocketReady  got {e}");
+                System.Diagnostics.Debug.WriteLine($"IncomingSocketReady  got {e}");
                 OnError?.Invoke(this, null);
             }
         }

@@ -27,11 +27,11 @@ namespace FENLAFEN
         }
         public async Task<bool> Open(string address, int port = 26)
         {
-            socket = new TcpClient();
             if (ClientCert == null)
             {
                 return false;
             }
+            socket = new TcpClient();
             string servername = TLS12ServerName;
             try
             {
@@ -121,7 +121,8 @@ namespace FENLAFEN
             }
             catch (Exception)
             {
-
+                socket.Close();
+                socket = null;
             }
             return false;
         }

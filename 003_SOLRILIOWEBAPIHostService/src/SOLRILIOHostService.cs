@@ -79,14 +79,14 @@ namespace SOLRILIO.WEBAPI.HostService
                 // used.
                 EventLog.WriteEntry(" ** Base Addess:" + m_BaseProtocol + "://" + m_BaseAddress);
                 m_Server = new HttpSelfHostServer(m_Config);
-                // The open is not awaited, so a failure to bind the address surfaces after this
-                // block and is not caught or logged here.
-                m_Server.OpenAsync();
+                // A failure to bind the address is logged below and fails the start.
+                m_Server.OpenAsync().GetAwaiter().GetResult();
                 EventLog.WriteEntry("Service Started At:" + m_BaseProtocol + "://" + m_BaseAddress, System.Diagnostics.EventLogEntryType.Information);
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry("Error:" + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                throw;
             }
         }
 

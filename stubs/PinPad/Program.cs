@@ -379,6 +379,8 @@ namespace PinPad
                 Send(INPUT_FRAME, EMV_ARQC, new[] { OK }, arqc);
                 if (quickChip)
                 {
+                    // The card's own decision takes a moment, as on a real pad.
+                    Thread.Sleep(100);
                     Batch(OK, Ascii("Y3"));
                 }
             };

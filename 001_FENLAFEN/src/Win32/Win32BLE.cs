@@ -51,11 +51,11 @@ namespace FENLAFEN.Win32
             [FieldOffset(4)] public Guid LongUuid;
         }
 
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 24)]
         internal struct BthLeGattService
         {
             public BthLeUuid ServiceUuid;
-            public IntPtr AttributeHandle;
+            public ushort AttributeHandle;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -126,8 +126,8 @@ namespace FENLAFEN.Win32
             [FieldOffset(24)] public BthLeGattClientCharacteristicConfiguration ClientCharacteristicConfiguration;
             [FieldOffset(24)] public BthLeGattServerCharacteristicConfiguration ServerCharacteristicConfiguration;
             [FieldOffset(24)] public BthLeGattCharacteristicFormat CharacteristicFormat;
-            [FieldOffset(67)] public uint DataSize;
-            [FieldOffset(71)] public IntPtr Data;
+            [FieldOffset(72)] public uint DataSize;
+            [FieldOffset(76)] public IntPtr Data;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -155,19 +155,19 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetServices(IntPtr lpDevice, UInt16 nServicesBufferCount, IntPtr lpServicesBuffer, ref UInt16 nServicesBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
-        internal static extern uint BluetoothGATTGetServices(IntPtr lpDevice, UInt16 nServicesBufferCount, ref BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, uint nFlags);
+        internal static extern uint BluetoothGATTGetServices(IntPtr lpDevice, UInt16 nServicesBufferCount, [In, Out] BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristics(IntPtr lpDevice, IntPtr oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
-        internal static extern uint BluetoothGATTGetCharacteristics(IntPtr lpDevice, BthLeGattService oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, uint nFlags);
+        internal static extern uint BluetoothGATTGetCharacteristics(IntPtr lpDevice, ref BthLeGattService oService, UInt16 nCharacteristicsBufferCount, IntPtr lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
-        internal static extern uint BluetoothGATTGetCharacteristics(IntPtr lpDevice, BthLeGattService oService, UInt16 nCharacteristicsBufferCount, ref BthLeGattCharacteristic lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, uint nFlags);
+        internal static extern uint BluetoothGATTGetCharacteristics(IntPtr lpDevice, ref BthLeGattService oService, UInt16 nCharacteristicsBufferCount, ref BthLeGattCharacteristic lpCharacteristicsBuffer, ref UInt16 nCharacteristicsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetDescriptors(IntPtr lpDevice, IntPtr oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
-        internal static extern uint BluetoothGATTGetDescriptors(IntPtr lpDevice, BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, uint nFlags);
+        internal static extern uint BluetoothGATTGetDescriptors(IntPtr lpDevice, ref BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, IntPtr lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
-        internal static extern uint BluetoothGATTGetDescriptors(IntPtr lpDevice, BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, ref BthLeGattDescriptor lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, uint nFlags);
+        internal static extern uint BluetoothGATTGetDescriptors(IntPtr lpDevice, ref BthLeGattCharacteristic oCharacteristic, UInt16 nDescriptorsBufferCount, ref BthLeGattDescriptor lpDescriptorsBuffer, ref UInt16 nDescriptorsBufferActual, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristicValue(IntPtr lpDevice, IntPtr oCharacteristic, uint nCharacteristicValueDataSize, IntPtr oCharacteristicValue, ref UInt16 nCharacteristicValueSizeRequired, uint nFlags);
         [DllImport("bluetoothapis.dll", SetLastError = true)]

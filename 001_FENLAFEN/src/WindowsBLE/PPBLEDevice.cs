@@ -96,6 +96,17 @@ namespace FENLAFEN.WindowsBLE
         /// </summary>
         protected virtual void Dispose(Boolean bDisposing)
         {
+            if (m_hGattEvent != IntPtr.Zero)
+            {
+                try
+                {
+                    Win32BLE.BluetoothGATTUnregisterEvent(m_hGattEvent, 0);
+                }
+                catch (Exception)
+                {
+                }
+                m_hGattEvent = IntPtr.Zero;
+            }
             if (m_hGattService != IntPtr.Zero)
             {
                 try
@@ -125,11 +136,14 @@ namespace FENLAFEN.WindowsBLE
         #region Public API
         internal Boolean Close()
         {
-            if (m_closing)
+            lock (readWriteLock)
             {
-                return true;
+                if (m_closing)
+                {
+                    return true;
+                }
+                m_closing = true;
             }
-            m_closing = true;
             if (m_hGattEvent != IntPtr.Zero)
             {
                 UInt32 flags = 0;
@@ -339,9 +353,9 @@ namespace FENLAFEN.WindowsBLE
 
         void SetState(bool state)
         {
+            m_state = state;
             if (m_stateChangedEventHandler != null)
             {
-                m_state = state;
                 m_stateChangedEventHandler(m_state);
             }
         }
@@ -362,7 +376,7 @@ namespace FENLAFEN.WindowsBLE
                     Win32Device.OPEN_EXISTING,
                     0,
                     IntPtr.Zero);
-            return hFile;
+            return hFile == Win32Device.InvalidHandleValue ? IntPtr.Zero : hFile;
         }
         
         /// <summary>
@@ -559,7 +573,7 @@ namespace FENLAFEN.WindowsBLE
                 int lastError = Marshal.GetLastWin32Error();
                 if (lastError > 0)
                 {
-                    success = true;
+                    success = false;
                 }
             }
             return success;
@@ -655,14 +669,14 @@ namespace FENLAFEN.WindowsBLE
                 try
                 {
                     UInt16 actualBuffSize = buffCount;
-                    Win32BLE.BluetoothGATTGetCharacteristicValue(
+                    UInt32 result = Win32BLE.BluetoothGATTGetCharacteristicValue(
                         m_hGattService,
                         pChar,
                         buffCount,
                         pBuffer,
                         ref actualBuffSize,
                         flags);
-                    if (actualBuffSize > 0)
+                    if (result == Win32Device.ERROR_SUCCESS && actualBuffSize > 0)
                     {
                         Int32 dataLen = Marshal.ReadInt32(pBuffer);
                         if (dataLen > 0 && dataLen <= buffCount - 4)

@@ -193,14 +193,17 @@ namespace FENLAFEN.WindowsHID
                     // lengths are kept from it.
                     if (pPreparsedData != IntPtr.Zero)
                     {
-                        HidD_FreePreparsedData(ref pPreparsedData);
+                        HidD_FreePreparsedData(pPreparsedData);
                         pPreparsedData = IntPtr.Zero;
                     }
                 }
             }
             else
             {
-                throw HIDDeviceException.GenerateWithWinError("GetPreparsedData failed");
+                HIDDeviceException error = HIDDeviceException.GenerateWithWinError("GetPreparsedData failed");
+                Win32Device.CloseHandle(m_hHandle);
+                m_hHandle = IntPtr.Zero;
+                throw error;
             }
         }
 

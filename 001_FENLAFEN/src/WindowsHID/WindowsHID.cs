@@ -60,7 +60,7 @@ namespace FENLAFEN.WindowsHID
                         // is read back from the device.
                         byte[] rsp = new byte[64];
                         rsp[0] = SOLRILIOConstants.COMMAND_RESPONSE_ACK;
-                        retVal = GetFeatureReport(rsp);
+                        retVal &= GetFeatureReport(rsp);
                     }
                     else if (operation == SOLRILIOConstants.OPERATION_GET)
                     {

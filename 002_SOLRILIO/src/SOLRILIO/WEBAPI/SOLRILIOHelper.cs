@@ -399,8 +399,9 @@ namespace SOLRILIO.WEBAPI
                                     // and the same timeout waits for evEMVTransactionComplete.
                                     if (lpQwickChipModeValue)
                                     {
+                                        // A batch that came before the fresh handle set the old one.
                                         m_HandleSmartCardWaitComplete = new EventWaitHandle(false, EventResetMode.ManualReset);
-                                        if (m_HandleSmartCardWaitComplete.WaitOne((lpRequest.ConfirmationWaitTime + THREAD_WAIT_TIME) * 1000))
+                                        if (m_SmartCardTransactionOutput.RawBatchData != null || m_HandleSmartCardWaitComplete.WaitOne((lpRequest.ConfirmationWaitTime + THREAD_WAIT_TIME) * 1000))
                                         {
                                             if (_Response.TransactionOutput[1].RawData != null)
                                             {
@@ -506,19 +507,18 @@ namespace SOLRILIO.WEBAPI
             m_SOLRILIOCommon.debugMessage("+ SOLRILIOHelper:RequestSmartCard");
             RequestSmartCardResponse _Response = new RequestSmartCardResponse();
 
-            if (lpRequest != null)
-            {
-                // deviceEMVRequest is cleared only on the normal return path. After a fault it
-                // keeps the last request, and RequestSmartCardEx calls later still see its
-                // QwickChipMode.
-                this.deviceEMVRequest = lpRequest;
-            }
-
             if (m_OperationStatus == OperationStatus.BUSY)
             {
                 m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSmartCard");
                 throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.OPERATION_COLLISION),
                                                              "Busy With Device[" + getDeviceID() + "]", null);
+            }
+
+            if (lpRequest != null)
+            {
+                // deviceEMVRequest is stored only once the request runs, and cleared on every way
+                // out, so later RequestSmartCardEx calls never see its QwickChipMode.
+                this.deviceEMVRequest = lpRequest;
             }
 
             try
@@ -575,9 +575,10 @@ namespace SOLRILIO.WEBAPI
                                 lpReservedData = new byte[43];
                             }
 
+                            // evEMVDataComplete reads the flag from the stored request.
                             if (lpReservedData[15] == 1)
                             {
-                                lpQwickChipModeValue = true;
+                                lpQwickChipModeValue = lpRequest.QwickChipMode = true;
                             }
                         }
                         else
@@ -614,6 +615,7 @@ namespace SOLRILIO.WEBAPI
                             // A nonzero device status returns at once with that status as
                             // OperationStatus, and no wait takes place.
                             _Response.TransactionOutput = new SmartCardTransactionOutput(){OperationStatus = lpResult};
+                            this.deviceEMVRequest = null;
                             m_OperationStatus = OperationStatus.IDLE;
                             return _Response;
                         }
@@ -688,7 +690,7 @@ namespace SOLRILIO.WEBAPI
             catch (SOLRILIOCommon.SOLRILIOFaultException SOLRILIOFaultException)
             {
                 clearAllData();
-                
+                this.deviceEMVRequest = null;
                 m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSmartCard");
                 m_OperationStatus = OperationStatus.IDLE;
                 m_SOLRILIO.endSession(lpRequest.EndSessionDisplayMessage);
@@ -698,7 +700,7 @@ namespace SOLRILIO.WEBAPI
             catch (Exception Exception)
             {
                 clearAllData();
-                
+                this.deviceEMVRequest = null;
                 m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSmartCard");
                 m_OperationStatus = OperationStatus.IDLE;
                 m_SOLRILIO.endSession(lpRequest.EndSessionDisplayMessage);
@@ -1468,12 +1470,10 @@ namespace SOLRILIO.WEBAPI
                 }
                 else
                 {
-                    // DFDF4D is preferred and DFDF33 is used only when DFDF4D is absent. getPAN
+                    // The masked track 2 in DFDF4D; DFDF33 holds the KSN, not track data. getPAN
                     // expects ASCII track-2 text with ';' and '?' sentinels, so data not in that
                     // form fails there.
-                    var trackData = _EMVTagsParser.getValueForTag(("DFDF4D")) != null
-                        ? _EMVTagsParser.getValueForTag(("DFDF4D"))
-                        : _EMVTagsParser.getValueForTag(("DFDF33"));
+                    var trackData = _EMVTagsParser.getValueForTag(("DFDF4D"));
 
                     if (trackData != null)
                     {
@@ -1617,8 +1617,7 @@ namespace SOLRILIO.WEBAPI
             catch (SOLRILIOCommon.SOLRILIOFaultException Exception)
             {
                 m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestEndEMVSession Exception With Message: " + Exception.Message);
-                throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR),
-                                                             Exception.Message, null);
+                throw Exception;
             }
             catch (Exception Exception)
             {
