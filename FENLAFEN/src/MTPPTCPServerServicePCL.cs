@@ -20,7 +20,7 @@ namespace FENLAFEN
         public const string IPSERVER_HEADER = @"IPSERVER://";
         private string ip_address;
         private string port_number = "26";
-        private MTTCPServer tls12Device = new MTTCPServer();
+        private MTTCPServer tcpDevice = new MTTCPServer();
         private MTSlipperIn InFilter = new MTSlipperIn();
         private MTSliperOut OutFilter = new MTSliperOut();
 
@@ -28,12 +28,12 @@ namespace FENLAFEN
         public MTPPTCPServerServicePCL()
         {
             InFilter.OnDataReady += InFilter_OnDataReady;
-            tls12Device.OnDataReceived += tcpDevice_OnDataReceived;
-            tls12Device.OnError += tcpDevice_OnError;
-            tls12Device.OnConnected += Tls12Device_OnConnected;
+            tcpDevice.OnDataReceived += tcpDevice_OnDataReceived;
+            tcpDevice.OnError += tcpDevice_OnError;
+            tcpDevice.OnConnected += tcpDevice_OnConnected;
         }
 
-        private void Tls12Device_OnConnected(object sender, EventArgs e)
+        private void tcpDevice_OnConnected(object sender, EventArgs e)
         {
             // CONNECTING is set first so that both transitions reach the handler even if the state
             // was already CONNECTING.
@@ -93,7 +93,7 @@ namespace FENLAFEN
             // If the port text does not parse, TryParse leaves 0 in portnum and the default 26 is
             // lost.
             int.TryParse(port_number, out portnum);
-            tls12Device.Open(ip_address, portnum).ContinueWith((t) =>
+            tcpDevice.Open(ip_address, portnum).ContinueWith((t) =>
             {
                 // A successful Open means the server is only listening, so the state stays
                 // CONNECTING until a peer arrives.
@@ -111,7 +111,7 @@ namespace FENLAFEN
         public override void disconnect()
         {
             setState(MTServiceState.SERVICE_DISCONNECTING);
-            tls12Device.Close();
+            tcpDevice.Close();
 
             setState(MTServiceState.SERVICE_DISCONNECTED);
         }
@@ -120,7 +120,7 @@ namespace FENLAFEN
         {
             try
             {
-                Task<bool> b = tls12Device.Send(OutFilter.Convert(data));
+                Task<bool> b = tcpDevice.Send(OutFilter.Convert(data));
                 b.Wait(30000);
                 if (b.IsCompleted)
                 {
@@ -174,7 +174,7 @@ namespace FENLAFEN
 
         protected override void getResponse(UInt32 responseId)
         {
-            tls12Device.Send(OutFilter.Convert(new byte[] { 0, (byte)responseId }));
+            tcpDevice.Send(OutFilter.Convert(new byte[] { 0, (byte)responseId }));
         }
     }
 }

@@ -22,7 +22,7 @@ namespace FENLAFEN
         public event EventHandler OnConnected;
         public event EventHandler OnConnecting;
 
-        bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        bool ValidateClientCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return true;
         }
@@ -34,7 +34,7 @@ namespace FENLAFEN
                 client = server.EndAcceptTcpClient(result);
                 server.Stop();
                 OnConnecting?.Invoke(this, null);
-                ssl = new SslStream(client.GetStream(), false, ValidateServerCertificate);
+                ssl = new SslStream(client.GetStream(), false, ValidateClientCertificate);
                 ssl.AuthenticateAsServer(ServerCert, true, SslProtocols.Tls12, false);
                 if (OnConnected != null)
                 {
