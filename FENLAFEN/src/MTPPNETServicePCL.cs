@@ -166,7 +166,7 @@ namespace FENLAFEN
 		{
 			// The request is a zero byte followed by the response ID truncated to a byte, framed
 			// the same way as normal sends.
-			tcpDevice.Send(OutFilter.Convert(new byte[] { 0, (byte)responseId}));
+			tcpDevice.Send(OutFilter.Convert(new byte[] { SOLRILIOConstants.OPERATION_GET, (byte)responseId }));
 		}
 	}
 }

@@ -174,7 +174,7 @@ namespace FENLAFEN
 
         protected override void getResponse(UInt32 responseId)
         {
-            tcpDevice.Send(OutFilter.Convert(new byte[] { 0, (byte)responseId }));
+            tcpDevice.Send(OutFilter.Convert(new byte[] { SOLRILIOConstants.OPERATION_GET, (byte)responseId }));
         }
     }
 }

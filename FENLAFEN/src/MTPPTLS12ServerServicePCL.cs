@@ -176,7 +176,7 @@ namespace FENLAFEN
         {
             // The request is a zero byte followed by the response ID truncated to a byte. The send
             // result is not awaited.
-            tls12Device.Send(OutFilter.Convert(new byte[] { 0, (byte)responseId }));
+            tls12Device.Send(OutFilter.Convert(new byte[] { SOLRILIOConstants.OPERATION_GET, (byte)responseId }));
         }
     }
 }

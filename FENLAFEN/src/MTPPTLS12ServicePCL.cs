@@ -153,7 +153,7 @@ namespace FENLAFEN
 
 		protected override void getResponse(uint responseId)
 		{
-			tls12Device.Send(OutFilter.Convert(new byte[]{0x00, (byte)responseId}) );
+			tls12Device.Send(OutFilter.Convert(new byte[] { SOLRILIOConstants.OPERATION_GET, (byte)responseId }) );
 			
 		}
 

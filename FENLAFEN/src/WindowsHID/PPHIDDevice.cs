@@ -545,10 +545,7 @@ namespace FENLAFEN.WindowsHID
                         HIDDeviceInformation devInfo = new HIDDeviceInformation();
 
                         // Get the device node status
-                        Win32Device.DevPropKey propkey;
-                        propkey.fmtid = new Guid(0x4340a6c5, 0x93fa, 0x4706, 0x97, 0x2c,
-                                                 0x7b, 0x64, 0x80, 0x08, 0xa5, 0xa7);
-                        propkey.pid = 2;
+                        Win32Device.DevPropKey propkey = Win32Device.DEVPKEY_Device_Node_Status;
                         UInt32 type = 0;
                         Byte[] buffer = new Byte[16];
                         UInt32 sizeRequired = 16;

@@ -1522,7 +1522,7 @@ namespace SOLRILIO.WEBAPI
 
             // The text is taken between the first ';' and the last '?'. If either sentinel is
             // missing, the computed start or length is wrong and Substring throws.
-            var trackTwo = result.Substring(result.IndexOf(';') + 1, result.LastIndexOf('?') - result.IndexOf(';') - 1);
+            var trackTwo = result.Substring(result.IndexOf(_SS2) + 1, result.LastIndexOf(_ES2) - result.IndexOf(_SS2) - 1);
             // Track-2 content longer than 40 characters is rejected before it is split.
             if (trackTwo.Length > 40)
             {
@@ -1530,7 +1530,7 @@ namespace SOLRILIO.WEBAPI
             }
             // parts[1] must exist, so data without '=' throws IndexOutOfRangeException. Take and
             // Skip tolerate short data and return shorter strings.
-            var parts = trackTwo.Split('=');
+            var parts = trackTwo.Split(_FS2);
 
             return new TrackTwoModel()
             {
@@ -1538,7 +1538,7 @@ namespace SOLRILIO.WEBAPI
                 ExpirationDate = new string(parts[1].Take(4).ToArray()),
                 ServiceCode = new string(parts[1].Skip(4).Take(3).ToArray()),
                 DiscretionaryData = new string(parts[1].Skip(7).ToArray()),
-                SourceString = result.Substring(result.IndexOf(';'), result.LastIndexOf('?') - result.IndexOf(';') + 1)
+                SourceString = result.Substring(result.IndexOf(_SS2), result.LastIndexOf(_ES2) - result.IndexOf(_SS2) + 1)
             };
         }
 

@@ -47,13 +47,13 @@ namespace SOLRILIO.WEBAPI
             {
                 // Any other fault, including the "Invalid Parameter" fault thrown inside this try,
                 // is rebuilt with code 101 and an empty detail. Only its message survives.
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
                 // Non-fault exceptions are wrapped with code 101 and carry only ex.Message. The
                 // stack trace and inner exception do not reach the caller.
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -68,7 +68,7 @@ namespace SOLRILIO.WEBAPI
                 // code 101.
                 if (RequestCardSwipeRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
 
                 response = m_BLL.RequestCardSwipe(RequestCardSwipeRequest);
@@ -79,11 +79,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -95,7 +95,7 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestManualCardRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestManualCard(RequestManualCardRequest);
             }
@@ -105,11 +105,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -121,7 +121,7 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestPINRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestPIN(RequestPINRequest);
             }
@@ -131,11 +131,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -147,13 +147,13 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestSendCommandRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 // Data is required as well as the request itself. An empty but non-null Data still
                 // passes to the BLL.
                 if (RequestSendCommandRequest.Data == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Data Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Data Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
 
                 response = m_BLL.RequestSendCommand(RequestSendCommandRequest);
@@ -164,11 +164,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -190,11 +190,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -216,11 +216,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -240,11 +240,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
         }
 
@@ -255,7 +255,7 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestSmartCardRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestSmartCard(RequestSmartCardRequest);
             }
@@ -265,11 +265,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -285,7 +285,7 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestSmartCardRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestSmartCardEx(RequestSmartCardRequest);
             }
@@ -295,11 +295,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -311,13 +311,13 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestSendAcquirerResponseRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 // IssuerAuthenticationData must be non-null. It is the only field of the request
                 // checked here.
                 if (RequestSendAcquirerResponseRequest.IssuerAuthenticationData == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid IssuerAuthenticationData Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid IssuerAuthenticationData Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestSendAcquirerResponse(RequestSendAcquirerResponseRequest);
             }
@@ -327,11 +327,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -343,7 +343,7 @@ namespace SOLRILIO.WEBAPI
             {
                 if (RequestSignatureRequest == null)
                 {
-                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                    throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Parameter", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
                 }
                 response = m_BLL.RequestSignature(RequestSignatureRequest);
             }
@@ -353,11 +353,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
@@ -369,12 +369,12 @@ namespace SOLRILIO.WEBAPI
             // of going through the catch blocks. The result is the same code 101 and message.
             if (RequestEMVTagsRequest == null)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Request Object", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Request Object", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
 
             if (RequestEMVTagsRequest.Data == null)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Data Request Object", new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), "Invalid Data Request Object", new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             
             try
@@ -387,11 +387,11 @@ namespace SOLRILIO.WEBAPI
             }
             catch (FaultException ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             catch (Exception ex)
             {
-                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new System.ServiceModel.FaultCode(Convert.ToString(101)));
+                throw new FaultException<SOLRILIOException>(new SOLRILIOException(), ex.Message, new FaultCode(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR)));
             }
             return response;
         }
