@@ -59,7 +59,7 @@ namespace FENLAFEN
                     byte[] dataRead = null;
 
                     //request data in background
-                    var taskRead = Task.Run(() =>
+                    Task.Run(() =>
                     {
                         dataRead = m_bleDevice.ReadData();
                         if (dataRead != null && dataRead.Length > 0)

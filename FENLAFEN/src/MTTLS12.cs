@@ -40,12 +40,9 @@ namespace FENLAFEN
 
 			string servername = TLS12ServerName;
 
-			// make a private copy so back ground tasks can access it.
-			string IP = address;
-
 			try
 			{
-				await socket.ConnectAsync(IP, port);
+				await socket.ConnectAsync(address, port);
 				ssl = new SslStream(socket.GetStream(), true, ValidateServerCertificate);
 
 				try
@@ -68,12 +65,7 @@ namespace FENLAFEN
 
 					ssl.AuthenticateAsClient(servername, certCollection, SslProtocols.Tls12, false);
 
-					int delay = 10;
-
-					if (delay > 0)
-					{
-						await Task.Delay(delay);
-					}
+					await Task.Delay(10);
 				}
 
 				catch (System.IO.IOException iox)
@@ -82,10 +74,8 @@ namespace FENLAFEN
 					socket = null;
 					return false;
 				}
-				catch (AuthenticationException e)
+				catch (AuthenticationException)
 				{
-					Exception x = e.InnerException;
-
 					socket.Close();
 					socket = null;
 

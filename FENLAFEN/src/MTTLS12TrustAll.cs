@@ -51,11 +51,7 @@ namespace FENLAFEN
                         }
                     }
                     ssl.AuthenticateAsClient(servername, certificates, SslProtocols.Tls12, false);
-                    int ms = 10;
-                    if (ms > 0)
-                    {
-                        await Task.Delay(ms);
-                    }
+                    await Task.Delay(10);
                 }
                 catch (IOException ioex)
                 {

@@ -290,7 +290,7 @@ namespace PinPad
         {
             string pin = Card("pin");
             string pan = Pan();
-            if (pin.Length < Math.Max((int)minLength, 4) || pin.Length > Math.Min(maxLength == 0 ? 12 : (int)maxLength, 12) || pan.Length < 13)
+            if (pin.Length < Math.Max((int)minLength, 4) || pin.Length > Math.Min(maxLength == 0 ? 12 : maxLength, 12) || pan.Length < 13)
             {
                 return new byte[] { DATA_ERROR };
             }

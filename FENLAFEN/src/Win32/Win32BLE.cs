@@ -190,7 +190,7 @@ namespace FENLAFEN.Win32
             var result = new BthLeGattCharacteristicValue { DataSize = 0 };
             if (lpCharacteristicValue != IntPtr.Zero)
             {
-                var dataSize = (int)Marshal.ReadInt32(lpCharacteristicValue);
+                var dataSize = Marshal.ReadInt32(lpCharacteristicValue);
                 result.DataSize = (uint)dataSize;
                 if (result.DataSize > 0)
                 {

@@ -510,8 +510,7 @@ namespace FENLAFEN.WindowsBLE
                                             }
                                             if (hasWriteLen && hasWriteData && hasNotifyLen && hasReadData)
                                             {
-                                                string mtBtGattDevicePath = serviceDevicePath;
-                                                m_hGattService = OpenFile(mtBtGattDevicePath);
+                                                m_hGattService = OpenFile(serviceDevicePath);
                                                 if (m_hGattService != IntPtr.Zero)
                                                 {
                                                     success = true;
@@ -543,8 +542,6 @@ namespace FENLAFEN.WindowsBLE
         {
             Boolean success = false;
 
-            int valueChangedEventSize = Marshal.SizeOf(typeof(BluetoothGattValueChangedEventRegistration));
-            int pBthLeCharacteristicSize = Marshal.SizeOf(typeof(BthLeGattCharacteristic));
             BluetoothGattValueChangedEventRegistration eventParameter;
             eventParameter = new BluetoothGattValueChangedEventRegistration();
             eventParameter.NumCharacteristics = 1;

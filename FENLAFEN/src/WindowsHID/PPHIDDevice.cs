@@ -382,17 +382,16 @@ namespace FENLAFEN.WindowsHID
         {
             bool bSuccess = false;
 
-            byte[] report = data;
-            bSuccess = HidD_GetFeature(m_hHandle, report, report.Length);
+            bSuccess = HidD_GetFeature(m_hHandle, data, data.Length);
             if (bSuccess)
             {
                 try
                 {
-                    int dataToRetrieve = report.Length;
+                    int dataToRetrieve = data.Length;
                     if (dataToRetrieve > 0)
                     {
                         byte[] data_chunk = new byte[dataToRetrieve];
-                        System.Array.Copy(report, 0, data_chunk, 0, dataToRetrieve);
+                        System.Array.Copy(data, 0, data_chunk, 0, dataToRetrieve);
 
                         // Handle the chunk of data
                         HandleFeatureReportDataReceived(data_chunk);

@@ -247,8 +247,7 @@ namespace FENLAFEN.WindowsHID
             // null.
             if (FENLAFEN.Win32.Win32HID.HidD_GetAttributes(m_hHandle, ref hidAttr))
             {
-                string strProductId = hidAttr.ProductID.ToString("X4");
-                copy(out ProductId, strProductId);
+                copy(out ProductId, hidAttr.ProductID.ToString("X4"));
             }
             // The one builder is reused, and each successful call overwrites its contents.
             StringBuilder strBuf = new StringBuilder(128);
@@ -262,8 +261,7 @@ namespace FENLAFEN.WindowsHID
             }
             if (FENLAFEN.Win32.Win32HID.HidD_GetProductString(m_hHandle, strBuf, strBuf.Capacity + 1))
             {
-                string strProdName = strBuf.ToString();
-                copy(out ProductName, strProdName);
+                copy(out ProductName, strBuf.ToString());
             }
             if (FENLAFEN.Win32.Win32HID.HidD_GetIndexedString(m_hHandle, 4, strBuf, strBuf.Capacity + 1))
             {

@@ -593,7 +593,7 @@ namespace SOLRILIO.WEBAPI
                             // builds itself. A caller-supplied Reserved block is sent without it.
                             if (lpRequest.DefaultMessageDisplay != 0)
                             {
-                                lpReservedData[36] = (byte)lpRequest.DefaultMessageDisplay;
+                                lpReservedData[36] = lpRequest.DefaultMessageDisplay;
                             }
                         }
                         m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:RequestSmartCard:CardType=" + lpRequest.CardType);
@@ -961,7 +961,6 @@ namespace SOLRILIO.WEBAPI
             {
                  m_SOLRILIOCommon.debugMessage("- SOLRILIOHelper:RequestSendCommand");
                 clearAllData();
-                SOLRILIOException _FaultException = new SOLRILIOException();
 
                 m_OperationStatus = OperationStatus.IDLE;
                 throw new SOLRILIOCommon.SOLRILIOFaultException(Convert.ToString((int)SOLRILIOCommon.OperationFaultCode.INTERNAL_APP_ERROR),
@@ -1857,10 +1856,8 @@ namespace SOLRILIO.WEBAPI
                                     m_HandleSmartCardWaitComplete = new EventWaitHandle(false, EventResetMode.ManualReset);
 
                                     
-                                    byte[] lpAcquirerResponse = lpAcquirerResponseData;
-                                    
                                     m_SOLRILIOCommon.debugMessage("+  SOLRILIOHelper:SendAcquirerResponse:AcquirerResponse 2");
-                                    m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:SendAcquirerResponse:AcquirerResponse:" + m_SOLRILIOCommon.byteToHex(lpAcquirerResponse));
+                                    m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:SendAcquirerResponse:AcquirerResponse:" + m_SOLRILIOCommon.byteToHex(lpAcquirerResponseData));
 
                                     // The return value of sendAcquirerResponse is not checked. The
                                     // outcome is seen only through the event or the timeout.
@@ -2374,8 +2371,7 @@ namespace SOLRILIO.WEBAPI
         public String getSOLRILIOCardStatusMessage()
         {
             String _strMessage = "Card Read Error";
-            byte _CardStatus = m_CardData.CardStatus;
-            if (_CardStatus == (byte)CardStatus.OK)
+            if (m_CardData.CardStatus == (byte)CardStatus.OK)
             {
                 _strMessage = "OK";
             }
@@ -2474,8 +2470,7 @@ namespace SOLRILIO.WEBAPI
             m_SOLRILIOCommon.debugMessage(" + SOLRILIOHelper:evDataReady");
             if (lpData != null)
             {
-                String strQueue = "";
-                strQueue = m_SOLRILIOCommon.byteToHex(lpData);
+                String strQueue = m_SOLRILIOCommon.byteToHex(lpData);
                 m_SOLRILIOCommon.debugMessage(": SOLRILIOHelper:evDataReady:Data=" + strQueue);
                 // A report that starts with "01" but not "0100" is always accepted. A report
                 // starting with "0100" is accepted only if it also matches the WaitForReport
@@ -2780,9 +2775,8 @@ namespace SOLRILIO.WEBAPI
                     
                 }
             }
-            catch(Exception exp)
+            catch(Exception)
             {
-                String msg = exp.Message;
             }
             // This handle is set in every case, so the waiting request never has to run to its
             // timeout after a batch event.
