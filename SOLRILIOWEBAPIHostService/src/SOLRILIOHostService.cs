@@ -11,7 +11,7 @@ namespace SOLRILIO.WEBAPI.HostService
 {
     public class SOLRILIOWEBAPIHostService : ServiceBase
     {
-        #region Private Vairables
+        #region Private Variables
 
         private string m_BaseAddress = ConfigurationManager.AppSettings["BASEADDRESS"];
         private string m_BaseProtocol = ConfigurationManager.AppSettings["PROTOCOL"];

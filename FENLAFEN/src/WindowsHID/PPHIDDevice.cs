@@ -363,7 +363,7 @@ namespace FENLAFEN.WindowsHID
             {
                 try
                 {
-                    byte[] report = BuildFeatureReporData(data);
+                    byte[] report = BuildFeatureReportData(data);
                     bSuccess = HidD_SetFeature(m_hHandle, report, report.Length);
                 }
                 catch(Exception)
@@ -410,7 +410,7 @@ namespace FENLAFEN.WindowsHID
         /// The buffer is one byte longer than the feature report length; data longer than that
         /// length plus one makes Array.Copy throw, which SetFeatureReport turns into false.
         /// </summary>
-        protected byte[] BuildFeatureReporData(byte[] data)
+        protected byte[] BuildFeatureReportData(byte[] data)
         {
             byte[] buffer = new byte[m_featureReportLength + 1];
             Array.Clear(buffer, 0, buffer.Length);
