@@ -80,7 +80,16 @@ namespace SOLRILIO.WEBAPI.HostService
                 EventLog.WriteEntry(" ** Base Addess:" + m_BaseProtocol + "://" + m_BaseAddress);
                 m_Server = new HttpSelfHostServer(m_Config);
                 // A failure to bind the address is logged below and fails the start.
-                m_Server.OpenAsync().GetAwaiter().GetResult();
+                try
+                {
+                    m_Server.OpenAsync().GetAwaiter().GetResult();
+                }
+                catch (NullReferenceException ex) when (ex.StackTrace.Contains("HttpSelfHostServer.BeginAcceptChannel"))
+                {
+                    // Mono's self-host faults the open with this once the listener is open, when its
+                    // first accept completes before BeginAcceptChannel returns; the listener goes on
+                    // accepting through its callback, so the start goes on.
+                }
                 EventLog.WriteEntry("Service Started At:" + m_BaseProtocol + "://" + m_BaseAddress, System.Diagnostics.EventLogEntryType.Information);
             }
             catch (Exception ex)
