@@ -167,6 +167,8 @@ namespace Tests
             Assert.Equal("03000000000000", get.Data);
             var set = Api().RequestSendCommand(new RequestSendCommandRequest { DeviceID = Device, RequestType = RequestType.SET, Data = "0200", WaitForReport = "010002", WaitTime = 1 });
             Assert.Equal("010002", set.Data);
+            // Without WaitForReport a SET ends on the command's ACK.
+            Assert.Equal("010002", Api().RequestSendCommand(new RequestSendCommandRequest { DeviceID = Device, RequestType = RequestType.SET, Data = "0200", WaitTime = 1 }).Data);
             // A command the pad cannot serve is refused by its ACK.
             Assert.Equal("104", FaultCode(() => Api().RequestSendCommand(new RequestSendCommandRequest { DeviceID = Device, RequestType = RequestType.SET, Data = "7F", WaitForReport = "01007F" })));
         }

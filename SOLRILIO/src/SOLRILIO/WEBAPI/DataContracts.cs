@@ -234,7 +234,8 @@ namespace SOLRILIO.WEBAPI
 
     /// <summary>
     /// Data is the hex command [reportId, payload...]. A SET ends when a report whose hex starts
-    /// with WaitForReport arrives (the command's ACK is "0100" and its report ID).
+    /// with WaitForReport arrives (the command's ACK is "0100" and its report ID); without it,
+    /// on the first report.
     /// </summary>
     [DataContract]
     public class RequestSendCommandRequest
@@ -242,7 +243,7 @@ namespace SOLRILIO.WEBAPI
         [DataMember] public String DeviceID { get; set; }
         [DataMember] public RequestType RequestType { get; set; }
         [DataMember] public String Data { get; set; }
-        [DataMember] public String WaitForReport { get; set; }
+        [DataMember] public String WaitForReport { get; set; } = String.Empty;
         [DataMember] public int WaitTime { get; set; }
     }
 

@@ -173,7 +173,7 @@ namespace SOLRILIO.WEBAPI
         public class SOLRILIODeviceResponseData
         {
             public String Data { get; set; }
-            public String WaitForReport { get; set; }
+            public String WaitForReport { get; set; } = String.Empty;
         }
     }
 }
