@@ -420,17 +420,6 @@ namespace SOLRILIONET
                 return;
             }
             byte reportId = report[0];
-            lock (m_answerEvent)
-            {
-                bool isAck = reportId == REPORT_ACK && report.Length >= 3;
-                if (m_pendingReportId >= 0 &&
-                    ((isAck && report[2] == m_pendingReportId) || (m_pendingGet && reportId == m_pendingReportId)))
-                {
-                    m_pendingAnswer = report;
-                    m_answerEvent.Set();
-                }
-            }
-
             try
             {
                 dispatch(report);
@@ -442,6 +431,19 @@ namespace SOLRILIONET
             if (onDataReady != null)
             {
                 onDataReady(report);
+            }
+
+            // The events come first, so a report that answers a command has been handed on
+            // before the caller's next step, which may set a new filter for reports.
+            lock (m_answerEvent)
+            {
+                bool isAck = reportId == REPORT_ACK && report.Length >= 3;
+                if (m_pendingReportId >= 0 &&
+                    ((isAck && report[2] == m_pendingReportId) || (m_pendingGet && reportId == m_pendingReportId)))
+                {
+                    m_pendingAnswer = report;
+                    m_answerEvent.Set();
+                }
             }
         }
 
