@@ -58,6 +58,12 @@ namespace SOLRILIO.WEBAPI.HostService
                 m_Config = new HttpSelfHostConfiguration("http://localhost:9000");
             }
 
+            // One PIN pad answers one job at a time and the helper refuses a second one at once,
+            // so two receive slots serve a waiting job and a request beside it. Mono's self-host
+            // holds a pool thread for each slot (by default 100 a CPU) and adds pool threads only
+            // a few a second, so more slots keep every other work item waiting after a start.
+            m_Config.MaxConcurrentRequests = 2;
+
             // The three CORS settings are read once per process because the fields are static;
             // changing them needs a service restart.
             EnableCorsAttribute objCorsAttribute = new EnableCorsAttribute(m_CorsOrigin, m_CorsHeader, m_CorsMethod);
