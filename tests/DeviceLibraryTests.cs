@@ -65,6 +65,32 @@ namespace Tests
         }
 
         [Fact]
+        public void LateCloseReportLeavesNextConnectionOpen()
+        {
+            string pad = PinPadRunner.Start();
+            var device = new SOLRILIONET.SOLRILIO();
+            // As in the helper, a slow handler of Disconnected closes the device if it is open. The
+            // read thread reports a close late only now and then, hence the 30 rounds.
+            device.onDeviceConnectionStateChanged += state =>
+            {
+                if (state == FENLAFEN.MTConnectionState.Disconnected)
+                {
+                    Thread.Sleep(20);
+                    if (device.isDeviceOpened()) device.closeDevice();
+                }
+            };
+            Assert.Equal(0, device.openDevice(pad));
+            for (int i = 0; i < 30; i++)
+            {
+                device.closeDevice();
+                Assert.Equal(0, device.openDevice(pad));
+                Thread.Sleep(40);
+                Assert.True(device.isDeviceOpened());
+            }
+            device.closeDevice();
+        }
+
+        [Fact]
         public void OpenWhereNothingListensFails()
         {
             Assert.NotEqual(0, new SOLRILIONET.SOLRILIO().openDevice("IP://127.0.0.1:" + PinPadRunner.FreePort()));

@@ -220,6 +220,11 @@ namespace SOLRILIONET
             {
                 return 1;
             }
+            // The close is reported here, on the caller's thread, and the service is dropped before
+            // it disconnects: its read thread's report of the close could come late and close the
+            // next connection.
+            onServiceState(service, MTServiceState.SERVICE_DISCONNECTED);
+            m_service = null;
             try
             {
                 service.disconnect();
@@ -228,7 +233,6 @@ namespace SOLRILIONET
             {
             }
             m_connected = false;
-            m_service = null;
             return 0;
         }
 
