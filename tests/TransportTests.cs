@@ -150,10 +150,11 @@ namespace Tests
             listener.Start();
             var client = Init(new MTPPTLS12ServicePCL(), new ManualResetEventSlim(), new BlockingCollection<byte[]>());
             client.setAddress("TLS12://127.0.0.1:" + port + "/pinpad.local");
-            client.connect();
             var peer = listener.AcceptTcpClientAsync();
+            // The peer hangs up at once: connect may run the handshake before it returns.
+            peer.ContinueWith(accepted => accepted.Result.Close());
+            client.connect();
             Assert.True(peer.Wait(5000));
-            peer.Result.Close();
             listener.Stop();
         }
     }
