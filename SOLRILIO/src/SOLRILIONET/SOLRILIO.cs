@@ -232,7 +232,6 @@ namespace SOLRILIONET
             catch (Exception)
             {
             }
-            m_connected = false;
             return 0;
         }
 
